@@ -1,4 +1,4 @@
-using UserScript.ExpressionParsing.Irony.Parsing;
+using Irony.Parsing;
 
 namespace UserScript.ExpressionParsing
 {
@@ -33,13 +33,13 @@ namespace UserScript.ExpressionParsing
             expression.Rule = term | binExpr | unExpr | LIKE | NOTLIKE;
             term.Rule = str | identifier | number | funCall | NULL;
             binExpr.Rule = expression + binOp + expression;
-            // "<>" has no registered precedence, unlike "!=".
             binOp.Rule = ToTerm("+") | "-" | "*" | "/" | "%" | "=" | ">" | "<" | ">=" | "<=" | "<>" | "!=" | "&&" | "||";
             unExpr.Rule = unOp + expression;
             unOp.Rule = ToTerm("!");
-            // LIKE and NOTLIKE accept only string literals on both sides, not general expressions.
-            LIKE.Rule = str + "LIKE" + str;
-            NOTLIKE.Rule = str + "NOTLIKE" + str;
+            // LIKE and NOTLIKE accept a term (a literal, an identifier, a function call or NULL) on
+            // each side, not general expressions.
+            LIKE.Rule = term + "LIKE" + term;
+            NOTLIKE.Rule = term + "NOTLIKE" + term;
 
             funCall.Rule = identifier + "(" + funArgs + ")";
             // At least one argument is required, so a call with empty parentheses does not parse.
@@ -50,7 +50,7 @@ namespace UserScript.ExpressionParsing
             RegisterOperators(9, "+", "-");
             // Precedence runs from multiplicative (10) down to "||" (6), so "a = 1 || b = 2"
             // groups as "(a = 1) || (b = 2)".
-            RegisterOperators(8, "=", "!=", ">", "<", ">=", "<=");
+            RegisterOperators(8, "=", "!=", "<>", ">", "<", ">=", "<=");
             RegisterOperators(7, "&&");
             RegisterOperators(6, "||");
 

@@ -1,6 +1,7 @@
-using UserScript.ExpressionParsing.Irony.Parsing;
+using Irony.Parsing;
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace UserScript.ExpressionParsing
 {
@@ -47,7 +48,7 @@ namespace UserScript.ExpressionParsing
                         var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, IifFunctionResolver);
                         if (arg1 is string && arg2 is string)
                         {
-                            throw new NotSupportedException();
+                            return like((string)arg1, (string)arg2);
                         }
                         else
                             throw new FormatException("The LIKE operator can only be performed between two strings!");
@@ -58,7 +59,7 @@ namespace UserScript.ExpressionParsing
                         var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, IifFunctionResolver);
                         if (arg1 is string && arg2 is string)
                         {
-                            throw new NotSupportedException();
+                            return !like((string)arg1, (string)arg2);
                         }
                         else
                             throw new FormatException("The LIKE operator can only be performed between two strings!");
@@ -145,6 +146,26 @@ namespace UserScript.ExpressionParsing
                                     return ((int)arg1) + ((int)arg2);
                                 else
                                     throw new NotSupportedException();
+                            case "-":
+                                if ((arg1 is int) && (arg2 is int))
+                                    return ((int)arg1) - ((int)arg2);
+                                else
+                                    throw new NotSupportedException();
+                            case "*":
+                                if ((arg1 is int) && (arg2 is int))
+                                    return ((int)arg1) * ((int)arg2);
+                                else
+                                    throw new NotSupportedException();
+                            case "/":
+                                if ((arg1 is int) && (arg2 is int))
+                                    return ((int)arg1) / ((int)arg2);
+                                else
+                                    throw new NotSupportedException();
+                            case "%":
+                                if ((arg1 is int) && (arg2 is int))
+                                    return ((int)arg1) % ((int)arg2);
+                                else
+                                    throw new NotSupportedException();
                             default:
                                 throw new FormatException("Unknown operator!");
                         }
@@ -170,6 +191,16 @@ namespace UserScript.ExpressionParsing
             if (A == null || B == null)
                 throw new FormatException("At least one operand was null");
             return A.CompareTo(B);
+        }
+
+        /// <summary>
+        /// SQL's LIKE: in the pattern "%" matches any run of characters and "_" exactly one; every
+        /// other character matches only itself, and the pattern must match the whole text.
+        /// </summary>
+        private static bool like(string text, string pattern)
+        {
+            var regex = "\\A" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "\\z";
+            return Regex.IsMatch(text, regex, RegexOptions.Singleline);
         }
 
         private static ParseTree ParseExpression(string expression)
