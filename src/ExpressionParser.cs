@@ -98,15 +98,15 @@ namespace UserScript.ExpressionParsing
                         switch (op.ToUpper())
                         {
                             case "=":
-                                // Equality holds when CompareTo reports zero or Object.Equals
-                                // agrees, so two nulls are equal and a null never equals a
-                                // non-null value.
-                                return (((a1 != null) && (a2 != null)) && (a1.CompareTo(a2) == 0)) || Object.Equals(arg1, arg2);
+                                // Equality holds when CompareTo reports zero on two values of one
+                                // type or Object.Equals agrees, so two nulls are equal and a null
+                                // or a value of another type never equals a non-null value.
+                                return (((a1 != null) && (a2 != null)) && a1.GetType() == a2.GetType() && (a1.CompareTo(a2) == 0)) || Object.Equals(arg1, arg2);
                             case "<>":
                             case "!=":
-                                // Inequality holds when CompareTo reports nonzero or Object.Equals
-                                // disagrees, so two nulls are not unequal.
-                                return (((a1 != null) && (a2 != null)) && (a1.CompareTo(a2) != 0)) || !Object.Equals(arg1, arg2);
+                                // Inequality holds when CompareTo reports nonzero on two values of
+                                // one type or Object.Equals disagrees, so two nulls are not unequal.
+                                return (((a1 != null) && (a2 != null)) && a1.GetType() == a2.GetType() && (a1.CompareTo(a2) != 0)) || !Object.Equals(arg1, arg2);
                             case "&&":
                                 if ((arg1 is bool) && (arg2 is bool))
                                     return ((bool)arg1) && ((bool)arg2);
@@ -144,26 +144,36 @@ namespace UserScript.ExpressionParsing
                                     return Convert.ToString(arg1) + Convert.ToString(arg2);
                                 else if ((arg1 is int) && (arg2 is int))
                                     return ((int)arg1) + ((int)arg2);
+                                else if ((arg1 is double) && (arg2 is double))
+                                    return ((double)arg1) + ((double)arg2);
                                 else
                                     throw new NotSupportedException();
                             case "-":
                                 if ((arg1 is int) && (arg2 is int))
                                     return ((int)arg1) - ((int)arg2);
+                                else if ((arg1 is double) && (arg2 is double))
+                                    return ((double)arg1) - ((double)arg2);
                                 else
                                     throw new NotSupportedException();
                             case "*":
                                 if ((arg1 is int) && (arg2 is int))
                                     return ((int)arg1) * ((int)arg2);
+                                else if ((arg1 is double) && (arg2 is double))
+                                    return ((double)arg1) * ((double)arg2);
                                 else
                                     throw new NotSupportedException();
                             case "/":
                                 if ((arg1 is int) && (arg2 is int))
                                     return ((int)arg1) / ((int)arg2);
+                                else if ((arg1 is double) && (arg2 is double))
+                                    return ((double)arg1) / ((double)arg2);
                                 else
                                     throw new NotSupportedException();
                             case "%":
                                 if ((arg1 is int) && (arg2 is int))
                                     return ((int)arg1) % ((int)arg2);
+                                else if ((arg1 is double) && (arg2 is double))
+                                    return ((double)arg1) % ((double)arg2);
                                 else
                                     throw new NotSupportedException();
                             default:

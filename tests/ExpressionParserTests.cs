@@ -49,6 +49,8 @@ namespace UserScript.ExpressionParsing.Tests
         [InlineData("NULL != NULL", false)]
         [InlineData("a = NULL", false)]
         [InlineData("name != NULL", true)]
+        [InlineData("a = 5.5", false)]
+        [InlineData("name != 5", true)]
         public void Comparisons(string expression, bool expected)
         {
             Assert.Equal(expected, Evaluate(expression));
@@ -84,6 +86,7 @@ namespace UserScript.ExpressionParsing.Tests
         [InlineData("1 + \"x\"", "1x")]
         [InlineData("\"a\" + NULL", "a")]
         [InlineData("2 + 3", 5)]
+        [InlineData("1.5 + 2.25", 3.75)]
         public void Plus(string expression, object expected)
         {
             Assert.Equal(expected, Evaluate(expression));
@@ -94,7 +97,11 @@ namespace UserScript.ExpressionParsing.Tests
         [InlineData("10 - 2 - 3", 5)]
         [InlineData("10 / 4", 2)]
         [InlineData("7 % 4", 3)]
-        public void Arithmetic(string expression, int expected)
+        [InlineData("7.5 - 2.5", 5.0)]
+        [InlineData("1.5 * 2.0", 3.0)]
+        [InlineData("7.5 / 2.5", 3.0)]
+        [InlineData("7.5 % 2.0", 1.5)]
+        public void Arithmetic(string expression, object expected)
         {
             Assert.Equal(expected, Evaluate(expression));
         }
@@ -104,7 +111,7 @@ namespace UserScript.ExpressionParsing.Tests
         [InlineData("1.5 * 2")]
         [InlineData("1 / 0.5")]
         [InlineData("1.5 % 1")]
-        public void ArithmeticOnADoubleIsNotSupported(string expression)
+        public void ArithmeticOnAnIntAndADoubleIsNotSupported(string expression)
         {
             Assert.Throws<NotSupportedException>(() => Evaluate(expression));
         }
