@@ -12,11 +12,11 @@ namespace UserScript.ExpressionParsing
         /// A syntax error surfaces as FormatException carrying the first parser message; any other
         /// status is unsupported.
         /// </summary>
-        internal static object Evaluate(string expression, Func<string, object> ValueFetcher, ExpressionFunctionExecutor IifFunctionResolver)
+        internal static object Evaluate(string expression, Func<string, object> ValueFetcher, ExpressionFunctionExecutor FunctionExecutor)
         {
             var ParseResult = ParseExpression(expression);
             if (ParseResult.Status == ParseTreeStatus.Parsed)
-                return Evaluate(ParseResult.Root, ValueFetcher, IifFunctionResolver);
+                return Evaluate(ParseResult.Root, ValueFetcher, FunctionExecutor);
             else if (ParseResult.Status == ParseTreeStatus.Error)
                 throw new FormatException(ParseResult.ParserMessages[0].Message);
             else
@@ -27,7 +27,7 @@ namespace UserScript.ExpressionParsing
         /// Walks the parse tree recursively; every operator evaluates both operands first, so
         /// "&amp;&amp;" and "||" never short-circuit and a failing right side still throws.
         /// </summary>
-        private static object Evaluate(ParseTreeNode node, Func<string, object> ValueFetcher, ExpressionFunctionExecutor IifFunctionResolver)
+        private static object Evaluate(ParseTreeNode node, Func<string, object> ValueFetcher, ExpressionFunctionExecutor FunctionExecutor)
         {
             switch (node.Term.Name)
             {
@@ -44,8 +44,8 @@ namespace UserScript.ExpressionParsing
                     return node.Token.Value;
                 case "LIKE":
                     {
-                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, IifFunctionResolver);
-                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, IifFunctionResolver);
+                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, FunctionExecutor);
+                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, FunctionExecutor);
                         if (arg1 is string && arg2 is string)
                         {
                             return like((string)arg1, (string)arg2);
@@ -55,8 +55,8 @@ namespace UserScript.ExpressionParsing
                     }
                 case "NOTLIKE":
                     {
-                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, IifFunctionResolver);
-                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, IifFunctionResolver);
+                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, FunctionExecutor);
+                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, FunctionExecutor);
                         if (arg1 is string && arg2 is string)
                         {
                             return !like((string)arg1, (string)arg2);
@@ -72,7 +72,7 @@ namespace UserScript.ExpressionParsing
                     {
                         // The operator node is a wrapper, so the token sits one level deeper.
                         var op = node.ChildNodes[0].ChildNodes[0].Token.Text;
-                        var arg1 = Evaluate(node.ChildNodes[1], ValueFetcher, IifFunctionResolver);
+                        var arg1 = Evaluate(node.ChildNodes[1], ValueFetcher, FunctionExecutor);
                         // Only "!" is handled, and only on a bool operand.
                         switch (op.ToUpper())
                         {
@@ -87,8 +87,8 @@ namespace UserScript.ExpressionParsing
                     }
                 case "binExpr":
                     {
-                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, IifFunctionResolver);
-                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, IifFunctionResolver);
+                        var arg1 = Evaluate(node.ChildNodes[0], ValueFetcher, FunctionExecutor);
+                        var arg2 = Evaluate(node.ChildNodes[2], ValueFetcher, FunctionExecutor);
                         // Null or non-IComparable operands become null here, which the comparison
                         // cases below rely on.
                         var a1 = arg1 as IComparable;
@@ -186,8 +186,8 @@ namespace UserScript.ExpressionParsing
                         var functionName = (string)node.ChildNodes[0].Token.Value;
                         // Arguments are evaluated before the function is chosen, so both branches
                         // of "if" are always computed.
-                        var arguments = node.ChildNodes[1].ChildNodes.Select((c) => Evaluate(c, ValueFetcher, IifFunctionResolver)).ToArray();
-                        return IifFunctionResolver.ExecuteFunction(functionName, arguments);
+                        var arguments = node.ChildNodes[1].ChildNodes.Select((c) => Evaluate(c, ValueFetcher, FunctionExecutor)).ToArray();
+                        return FunctionExecutor.ExecuteFunction(functionName, arguments);
                     }
                 default:
                     throw new NotSupportedException();
