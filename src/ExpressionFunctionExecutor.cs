@@ -23,10 +23,9 @@ namespace UserScript.ExpressionParsing
 
         internal object ExecuteFunction(string FunctionName, object[] Arguments)
         {
-            var ThisType = this.GetType();
             // Names match case-insensitively after stripping a leading '@', so the "@if" methods
             // answer to "if" and "IF".
-            var Methods = ThisType.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where((c) => c.Name.TrimStart('@').Equals(FunctionName, StringComparison.CurrentCultureIgnoreCase));
+            var Methods = this.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where((c) => c.Name.TrimStart('@').Equals(FunctionName, StringComparison.CurrentCultureIgnoreCase));
 
             // Overloads are tried in reflection order and the first whose parameters accept the
             // arguments wins; a null argument matches any parameter type.
@@ -35,7 +34,7 @@ namespace UserScript.ExpressionParsing
                 var ArgumentsEnumerator = Arguments.GetEnumerator();
 
                 bool TestSuccess = true;
-                List<object> ToExecutiveArguments = new List<object>();
+                List<object> InvokeArguments = new List<object>();
                 foreach (var FunParameter in method.GetParameters())
                 {
                     if (ArgumentsEnumerator.MoveNext())
@@ -44,7 +43,7 @@ namespace UserScript.ExpressionParsing
                         // double parameter, which is why pow also has an int overload.
                         if (ArgumentsEnumerator.Current == null || (FunParameter.ParameterType.IsAssignableFrom(ArgumentsEnumerator.Current.GetType())))
                         {
-                            ToExecutiveArguments.Add(ArgumentsEnumerator.Current);
+                            InvokeArguments.Add(ArgumentsEnumerator.Current);
                             continue;
                         }
                         else
@@ -54,7 +53,7 @@ namespace UserScript.ExpressionParsing
                         }
                     }
                     else if (FunParameter.IsOptional)
-                        ToExecutiveArguments.Add(FunParameter.DefaultValue);
+                        InvokeArguments.Add(FunParameter.DefaultValue);
                     else
                     {
                         TestSuccess = false;
@@ -64,7 +63,7 @@ namespace UserScript.ExpressionParsing
                 // A candidate is rejected if arguments remain after all parameters are consumed,
                 // so extra arguments never reach a shorter overload.
                 if (TestSuccess && !ArgumentsEnumerator.MoveNext())
-                    return method.Invoke(this, ToExecutiveArguments.ToArray());
+                    return method.Invoke(this, InvokeArguments.ToArray());
             }
             // Thrown when no overload fits by name, count and types.
             throw new FunctionNotFoundException
@@ -121,7 +120,7 @@ namespace UserScript.ExpressionParsing
             // A custom formatter from FormatProvider gets the first chance; IFormattable and then
             // ToString are used only when it is absent or returns null.
             if (this.FormatProvider != null)
-                formatter = (ICustomFormatter)this.FormatProvider.GetFormat(typeof(ICustomFormatter)); ;
+                formatter = (ICustomFormatter)this.FormatProvider.GetFormat(typeof(ICustomFormatter));
             string text = null;
             if (formatter != null)
                 text = formatter.Format(format, arg, this.FormatProvider);
